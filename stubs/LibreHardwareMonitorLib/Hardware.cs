@@ -91,7 +91,7 @@ namespace LibreHardwareMonitor.Hardware
 
     class Chip : IHardware
     {
-        static readonly Regex SensorFile = new Regex(@"^(?:(temp|fan)(\d+)_input|(pwm)(\d+))$");
+        static readonly Regex SensorFile = new Regex(@"^(?:(temp|fan)(\d+)_input|pwm(\d+))$");
 
         public Chip(string dir)
         {
@@ -106,7 +106,7 @@ namespace LibreHardwareMonitor.Hardware
             }
             SubHardware = new IHardware[0];
             Sensors = Directory.GetFiles(dir).Select(f => SensorFile.Match(Path.GetFileName(f))).Where(m => m.Success)
-                .Select(m => new Sensor(dir, m.Groups[1].Success ? m.Groups[1].Value : "pwm", int.Parse(m.Groups[1].Success ? m.Groups[2].Value : m.Groups[4].Value)))
+                .Select(m => new Sensor(dir, m.Groups[1].Success ? m.Groups[1].Value : "pwm", int.Parse(m.Groups[1].Success ? m.Groups[2].Value : m.Groups[3].Value)))
                 .OrderBy(s => s.SensorType).ThenBy(s => s.Number).ToArray();
         }
         public string Name { get; private set; }
