@@ -155,15 +155,14 @@ internal static class SysMon
             if (PdhGetFormattedCounterArray(c, FMT, ref size, out count, buf) == 0)
             {
                 // Each PDH_FMT_COUNTERVALUE_ITEM_W entry is a name pointer followed by a 16-byte
-                // value struct (CStatus, padding, double), so the stride is 24 bytes on 64-bit and
-                // 20 on 32-bit. The double sits IntPtr.Size + 8 bytes into each entry, which is
-                // the offset read below.
-                int stride = IntPtr.Size + 16;
+                // value struct (CStatus, padding, double) that is 8-byte aligned, so the stride is
+                // 24 bytes on both 32-bit and 64-bit, and the double sits 16 bytes into each entry.
+                int stride = 24;
                 for (int i = 0; i < (int)count; i++)
                 {
                     IntPtr it = new IntPtr(buf.ToInt64() + i * stride);
                     string nm = Marshal.PtrToStringUni(Marshal.ReadIntPtr(it));
-                    double val = BitConverter.Int64BitsToDouble(Marshal.ReadInt64(it, IntPtr.Size + 8));
+                    double val = BitConverter.Int64BitsToDouble(Marshal.ReadInt64(it, 16));
                     outv.Add(new KeyValuePair<string, double>(nm, val));
                 }
             }
@@ -588,7 +587,7 @@ internal static class SysMon
         Dictionary<int, TimeSpan> before = new Dictionary<int, TimeSpan>();
         Process[] ps = Process.GetProcesses();
         // TotalProcessorTime throws for protected processes, so those get no baseline sample.
-        foreach (Process p in ps) try { before[p.Id] = p.TotalProcessorTime; } catch { }
+        foreach (Process p in ps) try { before[p.Id] = p.TotalProcessorTime; } catch { } finally { p.Dispose(); }
         // CPU share is the difference in processor time over a 700 ms window, divided by the core
         // count. For example, 700 ms used on 8 cores gives 12.5%. Processes with no "before"
         // sample report -1.
@@ -608,6 +607,7 @@ internal static class SysMon
                 outp.Add("{\"pid\":" + p.Id + ",\"name\":" + Esc(p.ProcessName) + ",\"mem\":" + p.WorkingSet64 + ",\"priv\":" + p.PrivateMemorySize64 + ",\"cpu\":" + N(cpu) + ",\"session\":" + p.SessionId + ",\"title\":" + Esc(p.MainWindowTitle) + ",\"path\":" + Esc(path) + ",\"desc\":" + Esc(desc) + "}");
             }
             catch { }
+            finally { p.Dispose(); }
         }
         return "{\"ok\":true,\"items\":[" + string.Join(",", outp) + "]}";
     }
