@@ -9,11 +9,10 @@ static class Proc
 {
     public static Process Start(string program, string args, params string[] env)
     {
-        // this test runs from tests/bin/CONFIG/TFM; each program is in PART/bin/CONFIG/TFM
+        // this test runs from tests/bin/CONFIG/TFM; each program is in PROGRAM/bin/CONFIG/TFM
         var tfm = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
         string root = tfm.Parent.Parent.Parent.Parent.FullName;
-        string part = program == "sysmon" ? "002_part" : "001_part";
-        var si = new ProcessStartInfo(Path.Combine(root, part, "bin", tfm.Parent.Name, tfm.Name, program), args);
+        var si = new ProcessStartInfo(Path.Combine(root, program, "bin", tfm.Parent.Name, tfm.Name, program), args);
         si.RedirectStandardInput = si.RedirectStandardOutput = true;
         si.UseShellExecute = false;
         foreach (string kv in env) si.Environment[kv.Substring(0, kv.IndexOf('='))] = kv.Substring(kv.IndexOf('=') + 1);
