@@ -35,14 +35,14 @@ static class HwMon
 static class State
 {
     static readonly string Dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Centre PC");
-    static readonly string File1 = Path.Combine(Dir, "fans-manual.txt");
+    static readonly string FansManualFile = Path.Combine(Dir, "fans-manual.txt");
     public static Dictionary<int, int> Load()
     {
         var d = new Dictionary<int, int>();
         try
         {
-            if (!File.Exists(File1)) return d;
-            foreach (var ln in File.ReadAllLines(File1))
+            if (!File.Exists(FansManualFile)) return d;
+            foreach (var ln in File.ReadAllLines(FansManualFile))
             {
                 var p = ln.Trim().Split(' ');
                 int i, v;
@@ -59,14 +59,14 @@ static class State
         {
             // An empty map deletes the file instead of writing an empty one, so Load then sees no
             // entries.
-            if (d.Count == 0) { if (File.Exists(File1)) File.Delete(File1); return; }
+            if (d.Count == 0) { if (File.Exists(FansManualFile)) File.Delete(FansManualFile); return; }
             Directory.CreateDirectory(Dir);
             // The list is written to a temporary file first and then moved into place, so a crash
             // mid-write never leaves a half-written list under the real name.
-            var t = File1 + ".tmp";
+            var t = FansManualFile + ".tmp";
             File.WriteAllLines(t, d.Select(kv => kv.Key.ToString(HwMon.IC) + " " + kv.Value.ToString(HwMon.IC)).ToArray());
-            if (File.Exists(File1)) File.Delete(File1);
-            File.Move(t, File1);
+            if (File.Exists(FansManualFile)) File.Delete(FansManualFile);
+            File.Move(t, FansManualFile);
         }
         catch { }
     }
