@@ -352,7 +352,7 @@ internal static class SysMon
                     if (n.NetworkInterfaceType == NetworkInterfaceType.Tunnel) continue;
                     IPInterfaceStatistics st;
                     try { st = n.GetIPStatistics(); } catch { continue; }
-                    long b1 = st.BytesReceived, b2 = st.BytesSent;
+                    long recv = st.BytesReceived, sent = st.BytesSent;
                     double dr = 0, dtx = 0;
                     long[] prev;
                     if (lastNet.TryGetValue(n.Id, out prev))
@@ -360,10 +360,10 @@ internal static class SysMon
                         // Negative deltas are clamped to 0. These happen when an adapter's
                         // counters reset or it reconnects under the same Id. Rates are bytes per
                         // second, scaled by the measured interval, not by a fixed 1 s.
-                        dr = Math.Max(0, (b1 - prev[0]) / dt);
-                        dtx = Math.Max(0, (b2 - prev[1]) / dt);
+                        dr = Math.Max(0, (recv - prev[0]) / dt);
+                        dtx = Math.Max(0, (sent - prev[1]) / dt);
                     }
-                    lastNet[n.Id] = new long[] { b1, b2 };
+                    lastNet[n.Id] = new long[] { recv, sent };
                     rx += (long)dr; tx += (long)dtx;
                     string ip = null;
                     try
